@@ -1,0 +1,63 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
+using DLLTest;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    public class BridgeTests
+    {
+        public static IntPtr Native(string str)
+        {
+            var bytes = Encoding.UTF8.GetBytes(str + "\0");
+            var ptr = Marshal.AllocHGlobal(256);
+            Marshal.Copy(bytes, 0, ptr, bytes.Length);
+            return ptr;
+        }
+
+        public static string Output(Action action)
+        {
+            var original = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try {
+                action();
+            } finally {
+                Console.SetOut(original);
+            }
+            return output.ToString();
+        }
+
+        [Fact]
+        public void TestUTF8OutWritesTheStringWithItsByteLength()
+        {
+            var buffer = Native("");
+            Bridge.testUTF8out(buffer, out var len);
+            Assert.Equal(16, len);
+            Assert.Equal(0, Marshal.ReadByte(buffer, 16));
+            Assert.Equal("žščřcjďťň", Bridge.PtrToString(buffer));
+        }
+
+        [Fact]
+        public void TestUTF8InReadsANativeString()
+        {
+            Assert.Contains("žščřcjďťň", Output(() => Bridge.testUTF8in(Native("žščřcjďťň"))));
+        }
+
+        [Fact]
+        public void WithoutWinQBaseInitTimesOutAndCallsAnswerNotInitialized()
+        {
+            Bridge.reader = null;
+            Bridge.writer = null;
+            var watch = Stopwatch.StartNew();
+            Assert.Equal(Bridge.DBA_ERROR_NOT_INITIALIZED, Bridge.DBA_init());
+            Assert.InRange(watch.ElapsedMilliseconds, 4500, 15000);
+            Assert.Equal(Bridge.DBA_ERROR_NOT_INITIALIZED, Bridge.DBA_getItemCount(0, out var count));
+        }
+    }
+}
