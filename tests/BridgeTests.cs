@@ -20,6 +20,14 @@ namespace Tests
             return ptr;
         }
 
+        public static Process Start(string exe, string arguments)
+        {
+            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe);
+            var process = Process.Start(new ProcessStartInfo("mono", path + " " + arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+            process.StandardOutput.ReadLine();
+            return process;
+        }
+
         public static string Output(Action action)
         {
             var original = Console.Out;

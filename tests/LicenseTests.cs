@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using DLLTest;
@@ -35,10 +33,8 @@ namespace Tests
         public void TheLicenseServerStandInRefuses()
         {
             var url = FreeLoopbackUrl();
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LicenseServer.exe");
-            var server = Process.Start(new ProcessStartInfo("mono", exe + " " + url) { UseShellExecute = false, RedirectStandardOutput = true });
+            var server = BridgeTests.Start("LicenseServer.exe", url);
             try {
-                server.StandardOutput.ReadLine();
                 Assert.Contains("License error: [refused] No valid licence for key KEY-1 on hardware HW-1", CheckLicense(url));
             } finally {
                 server.Kill();

@@ -14,8 +14,7 @@ namespace Tests
 
         public WinQBaseTests()
         {
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WinQBase.exe");
-            winQBase = Process.Start(new ProcessStartInfo("mono", exe + " first second") { UseShellExecute = false });
+            winQBase = BridgeTests.Start("WinQBase.exe", "first second");
             Directory.CreateDirectory(folder);
             Assert.Equal(Bridge.DBA_ERROR_NONE, Bridge.DBA_init());
         }
