@@ -32,8 +32,9 @@ namespace Tests
 
         private int Load(string name, string file, string text)
         {
-            File.WriteAllText(Path.Combine(folder, file), text);
-            return Bridge.DBA_load(BridgeTests.Native(name), BridgeTests.Native(Path.Combine(folder, file)));
+            var path = Path.Combine(folder, file);
+            File.WriteAllText(path, text);
+            return Bridge.DBA_load(BridgeTests.Native(name), BridgeTests.Native(path));
         }
 
         private int IsThere(string name)
