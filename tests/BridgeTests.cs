@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Text;
 using DLLTest;
 using Xunit;
 
@@ -14,9 +13,8 @@ namespace Tests
     {
         public static IntPtr Native(string str)
         {
-            var bytes = Encoding.UTF8.GetBytes(str + "\0");
             var ptr = Marshal.AllocHGlobal(256);
-            Marshal.Copy(bytes, 0, ptr, bytes.Length);
+            Bridge.StringToIntPtr(ptr, out var len, str);
             return ptr;
         }
 
