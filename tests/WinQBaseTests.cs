@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using DLLTest;
 using Xunit;
 
@@ -14,7 +15,7 @@ namespace Tests
 
         public WinQBaseTests()
         {
-            winQBase = BridgeTests.Start("WinQBase.exe", "first second");
+            winQBase = BridgeTests.Start("WinQBase.exe", "first second a" + new string('ž', 150));
             Directory.CreateDirectory(folder);
             Assert.Equal(Bridge.DBA_ERROR_NONE, Bridge.DBA_init());
         }
@@ -104,7 +105,11 @@ namespace Tests
         {
             Assert.Equal(Bridge.DBA_ERROR_NONE, Bridge.DBA_getMode(1, buffer, out var len));
             Assert.Equal("second", Bridge.PtrToString(buffer));
-            Assert.Equal(Bridge.DBA_ERROR_INVALID_LINE_INDEX, Bridge.DBA_getMode(2, buffer, out len));
+            var wide = Marshal.AllocHGlobal(512);
+            Assert.Equal(Bridge.DBA_ERROR_NONE, Bridge.DBA_getMode(2, wide, out len));
+            Assert.Equal(253, len);
+            Assert.Equal("a" + new string('ž', 126), Bridge.PtrToString(wide));
+            Assert.Equal(Bridge.DBA_ERROR_INVALID_LINE_INDEX, Bridge.DBA_getMode(3, buffer, out len));
         }
 
         [Fact]

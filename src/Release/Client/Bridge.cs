@@ -375,9 +375,11 @@ namespace DLLTest
         public static void StringToIntPtr(IntPtr ptr, out int len, string str)
         {
             var bytes = Encoding.UTF8.GetBytes(str);
-            Marshal.Copy(bytes, 0, ptr, bytes.Length);
-            Marshal.WriteByte(ptr, bytes.Length, 0);
-            len = bytes.Length;
+            var count = Math.Min(bytes.Length, 254);
+            while (count < bytes.Length && (bytes[count] & 0xC0) == 0x80) --count;
+            Marshal.Copy(bytes, 0, ptr, count);
+            Marshal.WriteByte(ptr, count, 0);
+            len = count;
         }
 
         public static void testUTF8out(IntPtr ptr, out int len)
