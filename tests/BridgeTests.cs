@@ -64,6 +64,7 @@ namespace Tests
             Assert.Equal(Bridge.DBA_ERROR_NOT_INITIALIZED, Bridge.DBA_init());
             Assert.InRange(watch.ElapsedMilliseconds, 4500, 15000);
             Assert.Equal(Bridge.DBA_ERROR_NOT_INITIALIZED, Bridge.DBA_getItemCount(0, out var count));
+            Assert.Equal(Bridge.DBA_ERROR_NOT_INITIALIZED, Bridge.DBA_close());
         }
     }
 }

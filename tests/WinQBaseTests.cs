@@ -80,6 +80,8 @@ namespace Tests
             var copy = Path.Combine(folder, "copy.json");
             Assert.Equal(Bridge.DBA_ERROR_NONE, Bridge.DBA_save(BridgeTests.Native("data"), BridgeTests.Native(copy)));
             Assert.Equal("{\"a\": 1}", File.ReadAllText(copy));
+            Assert.Equal(Bridge.DBA_ERROR_FILE_NOT_FOUND, Bridge.DBA_save(BridgeTests.Native("data"), BridgeTests.Native(Path.Combine(folder, "missing", "copy.json"))));
+            Assert.Equal(1, IsThere("data"));
         }
 
         [Fact]
@@ -131,6 +133,7 @@ namespace Tests
         {
             Load("kept", "kept.dat", "1");
             Assert.Equal(Bridge.DBA_ERROR_NONE, Bridge.DBA_close());
+            Assert.Equal(Bridge.DBA_ERROR_NOT_INITIALIZED, Bridge.DBA_getItemCount(0, out var count));
             Assert.Equal(Bridge.DBA_ERROR_NONE, Bridge.DBA_init());
             Assert.Equal(1, IsThere("kept"));
         }

@@ -50,7 +50,11 @@ namespace WinQBase
                     return "OK";
                 case "save" when request.Length == 3:
                     if (item == null) return "NOTFOUND";
-                    File.WriteAllText(request[2], item.Text);
+                    try {
+                        File.WriteAllText(request[2], item.Text);
+                    } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
+                        return "NOTCREATED";
+                    }
                     return "OK";
                 case "delete" when request.Length == 2:
                     return items.Remove(item) ? "OK" : "NOTFOUND";

@@ -79,10 +79,16 @@ namespace DLLTest
 
         public static int DBA_close()
         {
+            if (reader == null || writer == null) {
+                Console.WriteLine("You have to call init() first.");
+                return DBA_ERROR_NOT_INITIALIZED;
+            }
             Console.WriteLine("Closing connection to WinQBase...");
             writer.WriteLine("exit");
             writer.Flush();
             client.Close();
+            reader = null;
+            writer = null;
             Console.WriteLine("Connection closed.");
             return DBA_ERROR_NONE;
         }
