@@ -184,9 +184,9 @@ namespace DLLTest
             writer.WriteLine(request);
             writer.Flush();
 
-            var responceStr = reader.ReadLine();
+            var responseStr = reader.ReadLine();
 
-            return (responceStr == "OK" ? DBA_ERROR_NONE : DBA_ERROR_FILE_NOT_FOUND);
+            return (responseStr == "OK" ? DBA_ERROR_NONE : DBA_ERROR_FILE_NOT_FOUND);
         }
 
         public static int DBA_rename(IntPtr name, IntPtr newName)
@@ -202,9 +202,9 @@ namespace DLLTest
             writer.WriteLine(request);
             writer.Flush();
 
-            var responceStr = reader.ReadLine();
+            var responseStr = reader.ReadLine();
 
-            return (responceStr == "OK" ? DBA_ERROR_NONE : DBA_ERROR_FILE_NOT_FOUND);
+            return (responseStr == "OK" ? DBA_ERROR_NONE : DBA_ERROR_FILE_NOT_FOUND);
         }
 
         public static int DBA_isThere(IntPtr name, out int isthere)
@@ -235,9 +235,9 @@ namespace DLLTest
             writer.WriteLine(request);
             writer.Flush();
 
-            var responceStr = reader.ReadLine();
+            var responseStr = reader.ReadLine();
 
-            isthere = responceStr == "OK" ? 1 : 0;
+            isthere = responseStr == "OK" ? 1 : 0;
             File.AppendAllText(LOG_PATH, "DBA_isThere finished\n");
 
             return DBA_ERROR_NONE;
@@ -256,9 +256,9 @@ namespace DLLTest
             writer.WriteLine(request);
             writer.Flush();
 
-            var responceStr = reader.ReadLine();
+            var responseStr = reader.ReadLine();
 
-            return (responceStr == "OK" ? DBA_ERROR_NONE : DBA_ERROR_FILE_NOT_FOUND);
+            return (responseStr == "OK" ? DBA_ERROR_NONE : DBA_ERROR_FILE_NOT_FOUND);
         }
 
         public static int DBA_getMode(int lineIndex, IntPtr content, out int len)
