@@ -391,15 +391,15 @@ namespace DLLTest
         public static void testUTF8out(IntPtr ptr, out int len)
         {
             Console.WriteLine("testUTF8out");
-            string a = "žščřcjďťň";
-            StringToIntPtr(ptr, out len, a);
+            string text = "žščřcjďťň";
+            StringToIntPtr(ptr, out len, text);
         }
 
         public static void testUTF8in(IntPtr ptr)
         {
             Console.WriteLine("testUTF8in");
-            var a = PtrToString(ptr);
-            Console.WriteLine(a);
+            var text = PtrToString(ptr);
+            Console.WriteLine(text);
         }
     }
 }
