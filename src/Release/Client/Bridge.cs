@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Runtime.InteropServices;
@@ -371,9 +370,9 @@ namespace DLLTest
             var bytes = new byte[strlen];
             Marshal.Copy(ptr, bytes, 0, bytes.Length);
 
-            var utf8 = Encoding.UTF8.GetChars(bytes);
+            var chars = Encoding.UTF8.GetChars(bytes);
             File.AppendAllText(LOG_PATH, "ptrtostring predone: \n");
-            var res = new string(utf8.Take(strlen).ToArray());
+            var res = new string(chars);
             File.AppendAllText(LOG_PATH, "ptrtostring done\n");
             return res;
         }
